@@ -1,0 +1,11 @@
+using System.Collections;
+
+namespace Galbenia.Web.Script
+{
+	/// <summary>
+	/// 字段名到值的映射
+	/// </summary>
+	public class HashObject : Hashtable
+	{
+	}
+}
