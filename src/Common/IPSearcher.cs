@@ -227,7 +227,7 @@ namespace Galbenia.Web.Common
 			r = CompareIP(ip, beginIP);
 			if (r == 0)
 			{
-				return ipBegin;
+				return ReadLong3(ipBegin + 4);
 			}
 			else if (r < 0)
 			{
