@@ -79,5 +79,23 @@ namespace Galbenia.Web.Common
 		{
 			CustomOnlineUserManager.Logout(session);
 		}
+
+		/// <summary>
+		/// 更新用户的操作时间
+		/// </summary>
+		/// <param name="sessionId"></param>
+		public static void UpdateActiveTime(string sessionId)
+		{
+			CustomOnlineUserManager.UpdateActiveTime(sessionId);
+		}
+
+		/// <summary>
+		/// 清除超时用户
+		/// </summary>
+		/// <param name="time">超时时间 单位/秒</param>
+		public static void ClearTimeOut(int time)
+		{
+			CustomOnlineUserManager.ClearTimeOut(time);
+		}
 	}
 }
