@@ -1,7 +1,7 @@
 #!/bin/bash
-# Installs Mono and MariaDB when missing (Debian, as root), starts MariaDB in the
-# non-strict sql_mode that the online-user SQL was written for, and creates the
-# databases and user that the App.config files of the tests and the example name.
+# Installs Mono and MariaDB when missing (Debian, as root), starts MariaDB in its
+# default strict sql_mode, and creates the databases and user that the App.config
+# files of the tests and the example name.
 set -e
 if ! command -v mono > /dev/null || ! command -v mariadbd > /dev/null; then
 	apt-get update -qq
@@ -10,14 +10,14 @@ fi
 if ! mysqladmin ping > /dev/null 2>&1; then
 	mkdir -p /run/mysqld
 	chown mysql:mysql /run/mysqld
-	mysqld_safe --sql-mode=NO_ENGINE_SUBSTITUTION > /dev/null 2>&1 &
+	mysqld_safe > /dev/null 2>&1 &
 	for i in $(seq 60); do
 		mysqladmin ping > /dev/null 2>&1 && break
 		sleep 1
 	done
 fi
 mysql <<'SQL'
-SET GLOBAL sql_mode = 'NO_ENGINE_SUBSTITUTION';
+SET GLOBAL sql_mode = DEFAULT;
 CREATE DATABASE IF NOT EXISTS galbenia_test;
 CREATE DATABASE IF NOT EXISTS galbenia;
 CREATE USER IF NOT EXISTS 'galbenia'@'localhost' IDENTIFIED BY 'galbenia';

@@ -82,7 +82,7 @@ namespace Galbenia.Web.Common
                                                       sessionId varchar(30) not null,
                                                       profileId bigint unsigned not null default 0,
                                                       userId bigint unsigned not null default 0,
-                                                      ipAddress varchar(15),
+                                                      ipAddress varchar(45),
                                                       loginTime dateTime not null,
                                                       activeTime dateTime not null,                             
                                                       PRIMARY KEY (`sessionId`),                             
@@ -406,6 +406,7 @@ namespace Galbenia.Web.Common
 		}
 
 		private object initLock = new object();
+		private object maxOnlineUserLock = new object();
 
 		/// <summary>
 		/// The stat table must exist before the MaxOnlineUser query. The purge of sessions idle
@@ -474,6 +475,10 @@ namespace Galbenia.Web.Common
 			{
 				return;
 			}
+			if (profileId == "")
+			{//没有帐套ID，写入profileId列的默认值0
+				profileId = "0";
+			}
 			try
 			{
 				CheckInit();
@@ -501,12 +506,15 @@ namespace Galbenia.Web.Common
 						// The old peak row is renamed to a fresh cuid and kept as history.
 						// Example: peak 12, count reaches 13, so the row holding 12 is renamed and
 						// a new MaxOnlineUser row with 13 is inserted.
-						if (onlineUser > maxOnlineUser)
+						lock (maxOnlineUserLock)
 						{
-							maxOnlineUser = onlineUser;
-							db.AddParameter("newName", DbHelper.NewCuid().ToString());
-							db.ExecuteNonQuerySQL("update stat set name=@newName where name='MaxOnlineUser'");
-							AddMaxOnlineUser(db, onlineUser);
+							if (onlineUser > maxOnlineUser)
+							{
+								maxOnlineUser = onlineUser;
+								db.AddParameter("newName", DbHelper.NewCuid().ToString());
+								db.ExecuteNonQuerySQL("update stat set name=@newName where name='MaxOnlineUser'");
+								AddMaxOnlineUser(db, onlineUser);
+							}
 						}
 					}
 					else

@@ -71,6 +71,17 @@ namespace Galbenia.Web.Tests
 		}
 
 		[Fact]
+		public void LoginWithoutProfileIdFromIPv6IsTracked()
+		{
+			HttpSessionState session = TestDb.NewSession();
+			OnlineUserManager.Login(session, 3, "2001:0db8:85a3:0000:0000:8a2e:0370:7334");
+			DataRow row = OnlineRow(session);
+			Assert.NotNull(row);
+			Assert.Equal("2001:0db8:85a3:0000:0000:8a2e:0370:7334", row["ipAddress"]);
+			Assert.Equal(0, Convert.ToInt32(row["profileId"]));
+		}
+
+		[Fact]
 		public void ClearTimeOutRemovesOnlyIdleSessions()
 		{
 			HttpSessionState idle = TestDb.NewSession();
