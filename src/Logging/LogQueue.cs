@@ -9,7 +9,7 @@ namespace Galbenia.Logging
 	{
 		static LogQueue()
 		{
-			ConnectionString = ConfigurationManager.AppSettings["LogModule.DbConn"] ?? "";
+			ConnectionString = ConfigurationManager.AppSettings["LogModule.DbConn"];
 		}
 
 		/// <summary>

@@ -25,14 +25,15 @@ namespace Galbenia.Web.Script
 		{
 			DbConnectionStringBuilder builder = new DbConnectionStringBuilder();
 			builder.ConnectionString = connectionString;
-			DbType = builder.ContainsKey("Initial Catalog") ? DbType.Sql2000 : DbType.MySql;
-			if (DbType == DbType.MySql)
+			if (builder.ContainsKey("Initial Catalog"))
 			{
-				connection = new MySqlConnection(connectionString);
+				DbType = DbType.Sql2000;
+				connection = new SqlConnection(connectionString);
 			}
 			else
 			{
-				connection = new SqlConnection(connectionString);
+				DbType = DbType.MySql;
+				connection = new MySqlConnection(connectionString);
 			}
 			try
 			{
@@ -85,7 +86,11 @@ namespace Galbenia.Web.Script
 			{
 				DbParameter parameter = command.CreateParameter();
 				parameter.ParameterName = "@" + entry.Key;
-				parameter.Value = entry.Value ?? DBNull.Value;
+				parameter.Value = entry.Value;
+				if (entry.Value == null)
+				{
+					parameter.Value = DBNull.Value;
+				}
 				command.Parameters.Add(parameter);
 			}
 			parameters.Clear();
@@ -147,7 +152,11 @@ namespace Galbenia.Web.Script
 					column.ColumnName = column.ColumnName.ToLower();
 				}
 			}
-			return table.Rows.Count > 0 ? table.Rows[0] : null;
+			if (table.Rows.Count == 0)
+			{
+				return null;
+			}
+			return table.Rows[0];
 		}
 
 		/// <summary>
@@ -156,7 +165,11 @@ namespace Galbenia.Web.Script
 		public object ExecuteScalerSQL(string sql)
 		{
 			DataRow row = ExecuteFirstRowSQL(sql);
-			return row == null ? null : row[0];
+			if (row == null)
+			{
+				return null;
+			}
+			return row[0];
 		}
 
 		/// <summary>
