@@ -204,7 +204,6 @@ namespace Galbenia.Web.Common
 			// A string of 256 bytes or more, terminator included, runs past temp and throws
 			// IndexOutOfRangeException.
 			Byte[] temp = new Byte[256];
-			bytes = 0;
 			for (bytes = 0; (temp[bytes] = buffer[offset + bytes]) != 0; )
 				bytes++;
 			if (bytes > 0)
@@ -302,7 +301,6 @@ namespace Galbenia.Web.Common
 			Console.WriteLine("费时：" + (Environment.TickCount - start));
 			Console.WriteLine("有效记录数：" + records);
 			File.WriteAllText("IP.txt", sb.ToString(), Encoding.Default);
-			return;
 		}
 
 		internal static void TestSpeed()
@@ -313,7 +311,6 @@ namespace Galbenia.Web.Common
 				GetIPLocation("203.0.113.69");
 			}
 			Console.WriteLine("费时：" + (Environment.TickCount - start));
-			return;
 		}
 
 		private static string IP2Str(byte[] b4)
@@ -356,9 +353,9 @@ namespace Galbenia.Web.Common
 
 		private static int CompareByte(byte byte1, byte byte2)
 		{
-			if ((byte1 & 0xFF) > (byte2 & 0xFF))
+			if (byte1 > byte2)
 				return 1;
-			else if ((byte1 ^ byte2) == 0)
+			else if (byte1 == byte2)
 				return 0;
 			else
 				return -1;
@@ -391,7 +388,7 @@ namespace Galbenia.Web.Common
 		/// </summary>
 		private static long GetMiddleOffset(long begin, long end)
 		{
-			long records = (end - begin) / IP_RECORD_LENGTH; ;
+			long records = (end - begin) / IP_RECORD_LENGTH;
 			records >>= 1;
 			if (records == 0)
 				records = 1;
