@@ -218,7 +218,7 @@ namespace Galbenia.Web.Common
 		/// </summary>
 		private static long LocateIP(byte[] ip)
 		{
-			long R = 0;
+			long offset = 0;
 			int r;
 			byte[] beginIP = new byte[4];
 			ReadIP(ipBegin, beginIP);
@@ -234,44 +234,44 @@ namespace Galbenia.Web.Common
 			}
 
 			// Binary search for ip
-			long L = ipBegin;
-			long endIP = ipEnd;
-			while (L < endIP)
+			long left = ipBegin;
+			long right = ipEnd;
+			while (left < right)
 			{
-				R = GetMiddleOffset(L, endIP);
-				ReadIP(R, beginIP);
+				offset = GetMiddleOffset(left, right);
+				ReadIP(offset, beginIP);
 				r = CompareIP(ip, beginIP);
 				if (r > 0)
 				{
-					L = R;
+					left = offset;
 				}
 				else if (r < 0)
 				{
-					// The midpoint can equal endIP only when GetMiddleOffset forces a one-record
-					// step. Shrinking endIP by one record keeps the loop ending.
-					if (R == endIP)
+					// The midpoint can equal right only when GetMiddleOffset forces a one-record
+					// step. Shrinking right by one record keeps the loop ending.
+					if (offset == right)
 					{
-						endIP -= IP_RECORD_LENGTH;
-						R = endIP;
+						right -= IP_RECORD_LENGTH;
+						offset = right;
 					}
 					else
 					{
-						endIP = R;
+						right = offset;
 					}
 				}
 				else
 				{
-					return ReadLong3(R + 4);
+					return ReadLong3(offset + 4);
 				}
 			}
 
 			// got the record: beginIP <= ip < endIP
-			R = ReadLong3(R + 4);
-			ReadIP(R, beginIP);
+			offset = ReadLong3(offset + 4);
+			ReadIP(offset, beginIP);
 			r = CompareIP(ip, beginIP);
 			if (r <= 0)
 			{
-				return R;
+				return offset;
 			}
 			return -1;
 		}
